@@ -78,7 +78,7 @@ namespace BelreVan
             var h = StatusChanged;
             // The delegate is copied first so an unsubscribe between the check and the call cannot
             // leave it null; BeginInvoke queues it on the UI thread without blocking the loop.
-            if (h != null) _ui.BeginInvoke((Action)(() => h(ok, text)));
+            if (h != null) _ui.BeginInvoke(DispatcherPriority.Normal, (Action)(() => h(ok, text)));
         }
 
         private void Loop()
@@ -298,7 +298,7 @@ namespace BelreVan
                             // Invoke blocks this thread until the print returns on the UI thread,
                             // so printed counts only finished calls and an exception stops the
                             // remaining copies.
-                            _ui.Invoke((Action)(() => SlipPrinter.Print(tt.Item2, Slips.Booking(payload), _settings.WidthOf(tt.Item2))));
+                            _ui.Invoke(DispatcherPriority.Send, (Action)(() => SlipPrinter.Print(tt.Item2, Slips.Booking(payload), _settings.WidthOf(tt.Item2))));
                             printed++;
                         }
                     // With no target nothing is printed and the job is reported as an error.
@@ -319,7 +319,7 @@ namespace BelreVan
                             var tt = t;
                             // Counter targets print the full receipt, kitchen targets only the
                             // lines Plan gave them, each in its target's language.
-                            _ui.Invoke((Action)(() => SlipPrinter.Print(tt.Printer,
+                            _ui.Invoke(DispatcherPriority.Send, (Action)(() => SlipPrinter.Print(tt.Printer,
                                 tt.Receipt ? Slips.Receipt(payload, tt.Lang) : Slips.Kitchen(payload, tt.Lines, tt.Lang), _settings.WidthOf(tt.Printer))));
                             printed++;
                         }
@@ -331,7 +331,7 @@ namespace BelreVan
                     // The sound event fires only for automatic orders that printed without an
                     // exception and only with Sound enabled.
                     if (purpose == "auto" && _settings.Sound)
-                    { var handler = NewOrder; if (handler != null) _ui.BeginInvoke((Action)(() => handler())); }
+                    { var handler = NewOrder; if (handler != null) _ui.BeginInvoke(DispatcherPriority.Normal, (Action)(() => handler())); }
                 }
             }
             catch (Exception ex)
@@ -397,7 +397,7 @@ namespace BelreVan
                 Result = mark + message,
             };
             var handler2 = JobDone;
-            if (handler2 != null) _ui.BeginInvoke((Action)(() => handler2(line)));   // the UI marshals
+            if (handler2 != null) _ui.BeginInvoke(DispatcherPriority.Normal, (Action)(() => handler2(line)));   // the UI marshals
         }
 
         /// <summary>No printer, no paper, a full spool, a port that has not come up yet: worth a try in a little while.</summary>
@@ -422,7 +422,7 @@ namespace BelreVan
             var names = Slips.L(payload, "lines")
                 .Select(l => Slips.S(l, "category_name").Trim()).Where(n => n != "").Distinct().ToList();
             var ev = CategoriesSeen;
-            if (names.Count > 0 && ev != null) _ui.BeginInvoke((Action)(() => ev(names)));
+            if (names.Count > 0 && ev != null) _ui.BeginInvoke(DispatcherPriority.Normal, (Action)(() => ev(names)));
         }
 
         /// <summary>
