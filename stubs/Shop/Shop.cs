@@ -147,7 +147,7 @@ namespace BelreVan.Shop
             Dictionary<string, object> job;
             lock (_queue)
             {
-                Results.Add(new[] { id, status, Convert.ToString(body["message"]) });
+                lock (Results) Results.Add(new[] { id, status, Convert.ToString(body["message"]) });
                 if (status == "retry" && _handedOut.TryGetValue(id, out job))
                 {
                     _queue.Add(Tuple.Create(DateTime.UtcNow.AddSeconds(RetryIn), job));
