@@ -157,6 +157,7 @@ namespace BelreVan
             if (Mode == "only" && Chosen.Count == 0)
             {
                 MessageBox.Show(this, "Tick at least one category.", Title);
+                Mode = null; Chosen = null;   // a Cancel after this leaves both null
                 return;
             }
             DialogResult = true;

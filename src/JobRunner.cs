@@ -24,8 +24,10 @@ namespace BelreVan
     {
         private readonly Dispatcher _ui;
         private readonly AppSettings _settings;
-        private Thread _thread;
-        private volatile bool _stop;
+        private volatile Thread _thread;
+        /// <summary>True on any loop thread that is no longer the current one: Stop clears
+        /// _thread and a later Start replaces it, so an old loop still ends on its own.</summary>
+        private bool _stop { get { return _thread != Thread.CurrentThread; } }
         /// <summary>
         /// Kept in the settings folder so it survives restarts: a job the shop hands out again
         /// after a lost result is answered from it instead of being printed twice.
@@ -56,7 +58,6 @@ namespace BelreVan
             // A second Start while a thread is set does nothing; Stop clears the reference, so
             // Start after Stop creates a new thread.
             if (_thread != null) return;
-            _stop = false;
             // A cancelled token source cannot be reset, so without a fresh one the new thread
             // would start with a token that is already cancelled.
             if (_cancel.IsCancellationRequested) _cancel = new CancellationTokenSource();
@@ -66,9 +67,8 @@ namespace BelreVan
 
         public void Stop()
         {
-            // The loop checks this flag between steps and Sleep checks it every 250 ms; clearing
-            // _thread lets a later Start run a new thread without waiting for this one.
-            _stop = true;
+            // The loop checks _stop between steps and Sleep checks it every 250 ms; clearing
+            // _thread stops it and lets a later Start run a new thread without waiting for this one.
             _thread = null;
             try { _cancel.Cancel(); } catch { }   // wake a held /next NOW so a disconnect is instant
         }
@@ -138,7 +138,8 @@ namespace BelreVan
                         // choice; after ten jobs or a stop it stays false and gives the normal
                         // 3-second wait.
                         changed = false;
-                        Handle(client, job);
+                        // An old loop may still finish its last job beside a new one.
+                        lock (_doneFile) Handle(client, job);
                     }
                     var lic = Licence.State();
                     // A non-empty licence message replaces the connected text, so a licence notice

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Threading;
 using Xunit;
@@ -118,6 +119,17 @@ namespace BelreVan.Tests
         {
             Run(new AppSettings());
             StatusWith("Not paired: enter the shop address");
+        }
+
+        [Fact]
+        public void AStopAndAQuickRestartLeaveOneLoop()
+        {
+            Run(new AppSettings());
+            StatusWith("Not paired");   // the loop now sleeps 3 s
+            var old = (Thread)typeof(JobRunner).GetField("_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_runner);
+            _runner.Stop();
+            _runner.Start();
+            Assert.True(old.Join(5000), "the old loop still runs");
         }
 
         [Fact]
