@@ -5,7 +5,7 @@
  * printers, and passes each job to Handle. Handle answers an id already recorded in done.json with
  * its stored result; otherwise it picks printers through Plan or the booking rules and prints
  * synchronously through the UI dispatcher. Status, job, sound and category events are all posted
- * to that dispatcher, and Stop ends the loop through a flag plus cancellation of the held request.
+ * to that dispatcher, and Stop ends the loop by clearing its thread plus cancellation of the held request.
  */
 using System;
 using System.Collections.Generic;
@@ -138,7 +138,7 @@ namespace BelreVan
                         // choice; after ten jobs or a stop it stays false and gives the normal
                         // 3-second wait.
                         changed = false;
-                        // An old loop may still finish its last job beside a new one.
+                        // The lock keeps an old loop's last job from running beside a new loop's jobs.
                         lock (_doneFile) Handle(client, job);
                     }
                     var lic = Licence.State();
