@@ -526,18 +526,18 @@ namespace BelreVan
             // A sequence of [label, value] rows: "-" draws a separator, a row
             // without a value a plain line, anything else a label/value pair.
             // Malformed rows are skipped.
-            object fooRaw;
+            object footerRaw;
             // receipt_footer must be a list, and each row must itself be a list. String rows and
             // other values are skipped.
-            if (p.TryGetValue("receipt_footer", out fooRaw) && fooRaw is System.Collections.IList
-                && !(fooRaw is string))
+            if (p.TryGetValue("receipt_footer", out footerRaw) && footerRaw is System.Collections.IList
+                && !(footerRaw is string))
             {
-                var fee = fooRaw as System.Collections.IList;
+                var footer = footerRaw as System.Collections.IList;
                 bool bottomAny = false;
-                foreach (var brow in fee)
+                foreach (var row in footer)
                 {
-                    var pair = brow as System.Collections.IList;
-                    if (pair == null || brow is string) continue;
+                    var pair = row as System.Collections.IList;
+                    if (pair == null || row is string) continue;
                     var label = pair.Count > 0 ? (Convert.ToString(pair[0], CultureInfo.InvariantCulture) ?? "") : "";
                     var value = pair.Count > 1 ? (Convert.ToString(pair[1], CultureInfo.InvariantCulture) ?? "") : "";
                     // Every list row sets the flag, even an empty one, which prints a blank line.
