@@ -295,11 +295,10 @@ namespace BelreVan
                     foreach (var t in targets)
                         for (int c = 0; c < t.Item3; c++)
                         {
-                            var tt = t;
                             // Invoke blocks this thread until the print returns on the UI thread,
                             // so printed counts only finished calls and an exception stops the
                             // remaining copies.
-                            _ui.Invoke(DispatcherPriority.Send, (Action)(() => SlipPrinter.Print(tt.Item2, Slips.Booking(payload), _settings.WidthOf(tt.Item2))));
+                            _ui.Invoke(DispatcherPriority.Send, (Action)(() => SlipPrinter.Print(t.Item2, Slips.Booking(payload), _settings.WidthOf(t.Item2))));
                             printed++;
                         }
                     // With no target nothing is printed and the job is reported as an error.
@@ -317,11 +316,10 @@ namespace BelreVan
                     {
                         for (int c = 0; c < t.Copies; c++)
                         {
-                            var tt = t;
                             // Counter targets print the full receipt, kitchen targets only the
                             // lines Plan gave them, each in its target's language.
-                            _ui.Invoke(DispatcherPriority.Send, (Action)(() => SlipPrinter.Print(tt.Printer,
-                                tt.Receipt ? Slips.Receipt(payload, tt.Lang) : Slips.Kitchen(payload, tt.Lines, tt.Lang), _settings.WidthOf(tt.Printer))));
+                            _ui.Invoke(DispatcherPriority.Send, (Action)(() => SlipPrinter.Print(t.Printer,
+                                t.Receipt ? Slips.Receipt(payload, t.Lang) : Slips.Kitchen(payload, t.Lines, t.Lang), _settings.WidthOf(t.Printer))));
                             printed++;
                         }
                         // Gives labels such as "Kitchen (Printer1) x2" for the result message.
@@ -397,8 +395,8 @@ namespace BelreVan
                 What = what,
                 Result = mark + message,
             };
-            var handler2 = JobDone;
-            if (handler2 != null) _ui.BeginInvoke(DispatcherPriority.Normal, (Action)(() => handler2(line)));   // the UI marshals
+            var jobDone = JobDone;
+            if (jobDone != null) _ui.BeginInvoke(DispatcherPriority.Normal, (Action)(() => jobDone(line)));   // the UI marshals
         }
 
         /// <summary>No printer, no paper, a full spool, a port that has not come up yet: worth a try in a little while.</summary>
