@@ -38,6 +38,8 @@ namespace BelreVan
         /// and writes back.
         /// </summary>
         private Dictionary<string, string[]> _done;      // id -> status, message, finished
+        /// <summary>Held while a job is handled, so an old loop's last job never runs beside a new loop's jobs.</summary>
+        private readonly object _handling = new object();
 
         public event Action<bool, string> StatusChanged;   // ok, text: cross-thread, the UI subscribes with a Dispatcher
         public event Action<JobLine> JobDone;              // a line for the live table
@@ -138,8 +140,7 @@ namespace BelreVan
                         // choice; after ten jobs or a stop it stays false and gives the normal
                         // 3-second wait.
                         changed = false;
-                        // The lock keeps an old loop's last job from running beside a new loop's jobs.
-                        lock (_doneFile) Handle(client, job);
+                        lock (_handling) Handle(client, job);
                     }
                     var lic = Licence.State();
                     // A non-empty licence message replaces the connected text, so a licence notice
